@@ -35,6 +35,7 @@ namespace Supertitle
         {
             this.InitializeComponent();
             this.cueEntry = cueEntry;
+            this.DataContext = cueEntry;
 
             // The snapshot of the global settings is taken at construction. updateSettings
             // refreshes it each time it applies them.
@@ -179,7 +180,7 @@ namespace Supertitle
             // alignment halves the height.
             if (displayProperties.languagesCombined)
             {
-                if (displayProperties.languageAlignment == MainWindow.LanguagesAlignment.Horizontal)
+                if (displayProperties.languageAlignment == Orientation.Horizontal)
                 {
                     scaleX /= 2;
                 }
@@ -240,7 +241,7 @@ namespace Supertitle
                 double scaleY = eldim1 * (double)displayProperties.dimensionY;
                 if (displayProperties.languagesCombined)
                 {
-                    if (displayProperties.languageAlignment == MainWindow.LanguagesAlignment.Horizontal)
+                    if (displayProperties.languageAlignment == Orientation.Horizontal)
                     {
                         scaleX /= 2;
                     }
@@ -345,7 +346,7 @@ namespace Supertitle
                 double scaleY = eldim1 * displayProperties.dimensionY;
                 if (displayProperties.languagesCombined)
                 {
-                    if (displayProperties.languageAlignment == MainWindow.LanguagesAlignment.Horizontal)
+                    if (displayProperties.languageAlignment == Orientation.Horizontal)
                     {
                         scaleX /= 2;
                     }

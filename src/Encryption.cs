@@ -70,7 +70,13 @@ namespace Supertitle
 							using (CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
 							{
 								byte[] plainTextBytes = new byte[cipherTextBytes.Length];
-								int decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+								// A read may return less than is left, so it goes on until the end.
+								int decryptedByteCount = 0;
+								int read;
+								while ((read = cryptoStream.Read(plainTextBytes, decryptedByteCount, plainTextBytes.Length - decryptedByteCount)) > 0)
+								{
+									decryptedByteCount += read;
+								}
 								return Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);
 							}
 						}

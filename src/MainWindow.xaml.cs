@@ -587,7 +587,7 @@ namespace Supertitle
 
                 transitionVRadioButton.IsChecked = selectedCueEntry.transition == Transition.V;
                 transitionXRadioButton.IsChecked = !transitionVRadioButton.IsChecked;
-                brightnessComboBox.SelectedIndex = selectedCueEntry.brightness;
+                brightnessComboBox.SelectedIndex = selectedCueEntry.brightness / 10;
                 transitionTimeComboBox.SelectedItem = Converters.doubleToDoubleTime.Convert(selectedCueEntry.transitionTime, typeof(string), null, null);
             }
             else
@@ -2404,7 +2404,7 @@ namespace Supertitle
                     {
                         // The input is encrypted the same way as the stored value and compared
                         // with it. The plain password is never stored.
-                        correct = Encryption.encrypt(passwordInput.inputString, "PASSWORD_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
+                        correct = Encryption.encrypt(passwordInput.inputString, "ENCRYPTION_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
                     }
                 }
             }
@@ -2495,7 +2495,7 @@ namespace Supertitle
 
                     if (!restart)
                     {
-                        correct = Encryption.encrypt(passwordInput.inputString, "PASSWORD_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
+                        correct = Encryption.encrypt(passwordInput.inputString, "ENCRYPTION_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
                     }
                 }
             }
@@ -2744,7 +2744,7 @@ namespace Supertitle
 
                     if (!restart)
                     {
-                        correct = Encryption.encrypt(passwordInput.inputString, "PASSWORD_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
+                        correct = Encryption.encrypt(passwordInput.inputString, "ENCRYPTION_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
                     }
                 }
             }
@@ -2776,8 +2776,7 @@ namespace Supertitle
         }
 
         /// <summary>
-        /// Reads a settings file written by saveGeneralSettings. The font is parsed but not applied
-        /// here.
+        /// Reads a settings file written by saveGeneralSettings.
         /// </summary>
         private void loadGeneralSettings(Stream stream)
         {
@@ -2860,6 +2859,7 @@ namespace Supertitle
                 // to 0.
                 int dmxStartChannel = hasStartChannel ? reader.ReadInt32() : -1;
 
+                SettingsWindow.font = font;
                 SettingsWindow.fontSize = fontSize;
                 SettingsWindow.fontWeight = fontWeight;
                 SettingsWindow.fontStyle = fontStyle;
@@ -2973,7 +2973,7 @@ namespace Supertitle
 
                     if (!restart)
                     {
-                        correct = Encryption.encrypt(passwordInput.inputString, "PASSWORD_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
+                        correct = Encryption.encrypt(passwordInput.inputString, "ENCRYPTION_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
                     }
                 }
             }
@@ -3058,7 +3058,7 @@ namespace Supertitle
             foreach (CueEntryControl cueEntryControl in cueEntryControls)
             {
                 cueEntryControl.cueEntry.brightness = SettingsWindow.defaultBrightness;
-                brightnessComboBox.SelectedIndex = SettingsWindow.defaultBrightness;
+                brightnessComboBox.SelectedIndex = SettingsWindow.defaultBrightness / 10;
             }
         }
 
@@ -3082,9 +3082,7 @@ namespace Supertitle
 
                 transitionVRadioButton.IsChecked = SettingsWindow.defaultTransition == Transition.V;
                 transitionXRadioButton.IsChecked = !transitionVRadioButton.IsChecked;
-                // The index equals tenths of a second, which matches transitionTimes only up to
-                // 1.0 s. For example, 0.5 s gives index 5.
-                transitionTimeComboBox.SelectedIndex = (int) ( SettingsWindow.defaultTransitionTime / 0.1 );
+                transitionTimeComboBox.SelectedItem = Converters.doubleToDoubleTime.Convert(SettingsWindow.defaultTransitionTime, typeof(string), null, null);
             }
         }
 
@@ -3374,7 +3372,7 @@ namespace Supertitle
         {
             if (selectedCueEntry != null)
             {
-                selectedCueEntry.brightness = (byte)brightnessComboBox.SelectedIndex;
+                selectedCueEntry.brightness = (byte)(brightnessComboBox.SelectedIndex * 10);
             }
         }
 
@@ -3978,7 +3976,7 @@ namespace Supertitle
 
                     if (!restart)
                     {
-                        correct = Encryption.encrypt(passwordInput.inputString, "PASSWORD_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
+                        correct = Encryption.encrypt(passwordInput.inputString, "ENCRYPTION_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
                     }
                 }
             }
@@ -4033,7 +4031,7 @@ namespace Supertitle
 
                     if (!restart)
                     {
-                        correct = Encryption.encrypt(passwordInput.inputString, "PASSWORD_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
+                        correct = Encryption.encrypt(passwordInput.inputString, "ENCRYPTION_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
                     }
                 }
             }

@@ -58,7 +58,8 @@ namespace Supertitle
         public static SolidColorBrush matrixElementBrush = new SolidColorBrush(Color.FromArgb(255, 96, 96, 96));
 
         public static bool passwordRequired = false;
-        public static string passwordString = "uMDb9Fqz9ZJ6yT3N7eUlbp==";
+        // The encryption of an empty password under the settings key.
+        public static string passwordString = "6cwBOnhLeekGQme6SpDnFg==";
 
 
         public SettingsWindow()

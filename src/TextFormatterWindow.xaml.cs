@@ -320,6 +320,28 @@ namespace Supertitle
             import(1);
         }
 
+        /// <summary>
+        /// Puts a text file into the editor of the language, its lines ending as the editor's do.
+        /// </summary>
+        private void import(int language)
+        {
+            Microsoft.Win32.OpenFileDialog fileDialog = new Microsoft.Win32.OpenFileDialog();
+            fileDialog.InitialDirectory = SettingsWindow.lastOpenFolder;
+            fileDialog.Filter = "Text file (*.txt)|*.txt";
+            if (fileDialog.ShowDialog() == true)
+            {
+                SettingsWindow.lastOpenFolder = Path.GetDirectoryName(fileDialog.FileName);
+                try
+                {
+                    languageTextEditors[language].Text = string.Join(Environment.NewLine, File.ReadAllLines(fileDialog.FileName));
+                }
+                catch (Exception ex)
+                {
+                    System.Windows.MessageBox.Show(ex.Message, (string)FindResource("MessageBox_Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+                }
+            }
+        }
+
         public void ExportText_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             exportText();
@@ -511,7 +533,7 @@ namespace Supertitle
                 {
                     // The entry is encrypted and compared with the stored encrypted string. A
                     // wrong entry shows the prompt again until a match or a cancel.
-                    proceed = Encryption.encrypt(passwordInput.inputString, "<encryption-key>") == SettingsWindow.passwordString;
+                    proceed = Encryption.encrypt(passwordInput.inputString, "ENCRYPTION_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
                 }
                 else
                     cancel = true;
@@ -563,7 +585,7 @@ namespace Supertitle
                 passwordInput.Top = Top + pt.Y;
                 if (passwordInput.ShowDialog() == true)
                 {
-                    proceed = Encryption.encrypt(passwordInput.inputString, "<encryption-key>") == SettingsWindow.passwordString;
+                    proceed = Encryption.encrypt(passwordInput.inputString, "ENCRYPTION_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
                 }
                 else
                     cancel = true;
@@ -831,7 +853,7 @@ namespace Supertitle
                 passwordInput.Top = Top + pt.Y;
                 if (passwordInput.ShowDialog() == true)
                 {
-                    proceed = Encryption.encrypt(passwordInput.inputString, "<encryption-key>") == SettingsWindow.passwordString;
+                    proceed = Encryption.encrypt(passwordInput.inputString, "ENCRYPTION_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
                 }
                 else
                     cancel = true;
@@ -1032,7 +1054,7 @@ namespace Supertitle
                 passwordInput.Top = Top + pt.Y;
                 if (passwordInput.ShowDialog() == true)
                 {
-                    proceed = Encryption.encrypt(passwordInput.inputString, "<encryption-key>") == SettingsWindow.passwordString;
+                    proceed = Encryption.encrypt(passwordInput.inputString, "ENCRYPTION_KEY_PLACEHOLDER") == SettingsWindow.passwordString;
                 }
                 else
                     cancel = true;

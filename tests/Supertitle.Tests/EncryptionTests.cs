@@ -1,0 +1,42 @@
+using System.Security.Cryptography;
+using Xunit;
+
+namespace Supertitle.Tests
+{
+    public class EncryptionTests
+    {
+        private const string key = "ENCRYPTION_KEY_PLACEHOLDER";
+
+        [Fact]
+        public void decryptGivesBackTextWithNonAsciiLetters()
+        {
+            string text = "Grüße, Ärger & Öl – ß";
+            Assert.Equal(text, Encryption.decrypt(Encryption.encrypt(text, key), key));
+        }
+
+        [Fact]
+        public void sameTextAndKeyAlwaysGiveTheSameCipherText()
+        {
+            // The password prompts compare a fresh encryption of the input with the stored one.
+            Assert.Equal(Encryption.encrypt("secret", key), Encryption.encrypt("secret", key));
+            Assert.NotEqual(Encryption.encrypt("secret", key), Encryption.encrypt("Secret", key));
+        }
+
+        [Fact]
+        public void anotherKeyDoesNotGiveTheTextBack()
+        {
+            string cipherText = Encryption.encrypt("secret", key);
+            string decrypted;
+            try
+            {
+                decrypted = Encryption.decrypt(cipherText, "another key");
+            }
+            catch (CryptographicException)
+            {
+                decrypted = null;
+            }
+            Assert.NotEqual("secret", decrypted);
+            Assert.NotEqual(Encryption.encrypt("secret", key), Encryption.encrypt("secret", "another key"));
+        }
+    }
+}
