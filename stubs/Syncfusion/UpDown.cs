@@ -11,7 +11,7 @@ namespace Syncfusion.Windows.Shared
     public class UpDown : TextBox
     {
         public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value", typeof(double?), typeof(UpDown),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, onValueChanged, coerceValue));
+            new FrameworkPropertyMetadata((double?)0, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, onValueChanged, coerceValue));
 
         private double minValue = double.MinValue;
         private double maxValue = double.MaxValue;
@@ -23,6 +23,14 @@ namespace Syncfusion.Windows.Shared
         /// </summary>
         public event PropertyChangedCallback ValueChanged;
 
+        public UpDown()
+        {
+            showValue();
+        }
+
+        /// <summary>
+        /// 0 until set; null only when set so.
+        /// </summary>
         public double? Value
         {
             get { return (double?)GetValue(ValueProperty); }
