@@ -27,7 +27,7 @@ namespace Acn.Sockets
 {
     public class RdmEndPoint : IPEndPoint
     {
-        public const int ArtNetPort = 6454;
+        internal const int ArtNetPort = 6454;
 
         public RdmEndPoint(IPAddress address) : base(address, ArtNetPort)
         {

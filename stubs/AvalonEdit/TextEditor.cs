@@ -49,7 +49,6 @@ namespace ICSharpCode.AvalonEdit
         public int CaretOffset
         {
             get { return textBox.CaretIndex; }
-            set { textBox.CaretIndex = value; }
         }
 
         public int SelectionStart
