@@ -145,7 +145,7 @@ namespace Syncfusion.Windows.Controls.RichTextBoxAdv
 
     public class SpanAdv : Node
     {
-        public string Text { get; set; }
+        public string Text { get; }
         public CharacterFormat CharacterFormat { get; }
 
         internal SpanAdv(string text, CharacterFormat characterFormat)

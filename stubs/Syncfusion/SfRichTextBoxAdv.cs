@@ -1,6 +1,6 @@
 // Stand-in for Syncfusion's SfRichTextBoxAdv (Syncfusion is not served here: paid licence).
 // It shows its document's text, a line per paragraph, in the format of the first paragraph and
-// span, and edits it in a TextBox named TextBoxAdv. Xaml and Rtf are read and written through
+// span, and edits it in a TextBox named TextBoxAdv. Xaml (and, for reading, Rtf) goes through
 // WPF's own FlowDocument; Text and Html are plain lines.
 using System;
 using System.IO;
@@ -180,10 +180,10 @@ namespace Syncfusion.Windows.Controls.RichTextBoxAdv
 
         public void Save(Stream stream, FormatType formatType)
         {
-            if (formatType == FormatType.Xaml || formatType == FormatType.Rtf)
+            if (formatType == FormatType.Xaml)
             {
                 FlowDocument flowDocument = toFlowDocument();
-                new TextRange(flowDocument.ContentStart, flowDocument.ContentEnd).Save(stream, formatType == FormatType.Xaml ? DataFormats.Xaml : DataFormats.Rtf);
+                new TextRange(flowDocument.ContentStart, flowDocument.ContentEnd).Save(stream, DataFormats.Xaml);
             }
             else
             {
