@@ -1,5 +1,5 @@
-// Replaces the Art-Net packets of the Acn library (not served here). Packets are read from and
-// written to the Art-Net wire format: "Art-Net" and a zero byte, the OpCode little-endian, the
+// Replaces the Art-Net packets of the Acn library (not served here). ArtPoll is written and ArtDmx
+// read in the Art-Net wire format: "Art-Net" and a zero byte, the OpCode little-endian, the
 // protocol version 14 high byte first, then the packet's own fields.
 using System;
 using System.IO;
@@ -29,7 +29,9 @@ namespace Acn.ArtNet.Packets
             OpCode = opCode;
         }
 
-        protected abstract void writeData(BinaryWriter writer);
+        protected virtual void writeData(BinaryWriter writer)
+        {
+        }
 
         internal byte[] toArray()
         {
@@ -68,8 +70,6 @@ namespace Acn.ArtNet.Packets
             {
                 case ArtNetOpCodes.Dmx:
                     return ArtNetDmxPacket.read(data, headerLength, length);
-                case ArtNetOpCodes.Poll:
-                    return ArtPollPacket.read(data, headerLength, length);
                 default:
                     return null;
             }
@@ -78,9 +78,6 @@ namespace Acn.ArtNet.Packets
 
     public class ArtNetDmxPacket : ArtNetPacket
     {
-        public byte Sequence { get; set; }
-        public byte Physical { get; set; }
-
         /// <summary>
         /// The 15-bit port address: Net in the high byte, SubUni in the low byte.
         /// </summary>
@@ -96,17 +93,6 @@ namespace Acn.ArtNet.Packets
         {
         }
 
-        protected override void writeData(BinaryWriter writer)
-        {
-            writer.Write(Sequence);
-            writer.Write(Physical);
-            writer.Write((byte)(Universe & 0xFF));
-            writer.Write((byte)((Universe >> 8) & 0x7F));
-            writer.Write((byte)(Length >> 8));
-            writer.Write((byte)(Length & 0xFF));
-            writer.Write(DmxData);
-        }
-
         internal static ArtNetDmxPacket read(byte[] data, int offset, int length)
         {
             if (length < offset + 6)
@@ -120,8 +106,6 @@ namespace Acn.ArtNet.Packets
             }
 
             ArtNetDmxPacket packet = new ArtNetDmxPacket();
-            packet.Sequence = data[offset];
-            packet.Physical = data[offset + 1];
             packet.Universe = (short)((data[offset + 3] & 0x7F) << 8 | data[offset + 2]);
             packet.DmxData = new byte[dataLength];
             Array.Copy(data, offset + 6, packet.DmxData, 0, dataLength);
@@ -149,15 +133,6 @@ namespace Acn.ArtNet.Packets
         {
             writer.Write(TalkToMe);
             writer.Write(Priority);
-        }
-
-        internal static ArtPollPacket read(byte[] data, int offset, int length)
-        {
-            if (length < offset + 2)
-            {
-                return null;
-            }
-            return new ArtPollPacket() { TalkToMe = data[offset], Priority = data[offset + 1] };
         }
     }
 }

@@ -50,7 +50,6 @@ namespace Acn.ArtNet.Sockets
     public class ArtNetSocket
     {
         private Socket socket;
-        private IPAddress broadcastAddress = IPAddress.Broadcast;
 
         public event EventHandler<NewPacketEventArgs<ArtNetPacket>> NewPacket;
 
@@ -62,8 +61,7 @@ namespace Acn.ArtNet.Sockets
 
         /// <summary>
         /// Binds the Art-Net port on localIp with broadcast enabled and starts receiving. Send
-        /// without an end point goes to the broadcast address of localIp under localSubnetMask,
-        /// or to 255.255.255.255 when either is unknown.
+        /// without an end point goes to 255.255.255.255.
         /// </summary>
         public void Open(IPAddress localIp, IPAddress localSubnetMask)
         {
@@ -71,17 +69,6 @@ namespace Acn.ArtNet.Sockets
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             socket.EnableBroadcast = true;
             socket.Bind(new IPEndPoint(localIp, RdmEndPoint.ArtNetPort));
-
-            if (localSubnetMask != null && !localIp.Equals(IPAddress.Any))
-            {
-                byte[] address = localIp.GetAddressBytes();
-                byte[] mask = localSubnetMask.GetAddressBytes();
-                for (int i = 0; i < address.Length; i++)
-                {
-                    address[i] |= (byte)~mask[i];
-                }
-                broadcastAddress = new IPAddress(address);
-            }
 
             PortOpen = true;
             new Thread(receive) { IsBackground = true, Name = "Art-Net" }.Start(socket);
@@ -118,7 +105,7 @@ namespace Acn.ArtNet.Sockets
 
         public void Send(ArtNetPacket packet)
         {
-            Send(packet, new RdmEndPoint(broadcastAddress));
+            Send(packet, new RdmEndPoint(IPAddress.Broadcast));
         }
 
         public void Send(ArtNetPacket packet, RdmEndPoint endPoint)

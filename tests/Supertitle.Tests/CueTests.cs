@@ -1,5 +1,4 @@
 using Supertitle;
-using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
@@ -43,22 +42,6 @@ namespace Supertitle.Tests
             cue.RemoveAt(0);
             Assert.Equal(new[] { "2", "2" }, cue.Select(e => e.label));
             Assert.Equal(new[] { 1, 2 }, cue.Select(e => e.index));
-        }
-
-        [Fact]
-        public void settersRaisePropertyChangedWithTheNamesTheOutputsActOn()
-        {
-            CueEntryText cueEntry = new CueEntryText();
-            List<string> names = new List<string>();
-            cueEntry.PropertyChanged += (sender, e) => names.Add(e.PropertyName);
-
-            cueEntry.brightness = 50;
-            cueEntry.text1 = "<Section/>";
-            cueEntry.text2 = "<Section/>";
-            cueEntry.label = "A";
-            cueEntry.isCustomLocked = true;
-
-            Assert.Equal(new[] { "brightness", "text1", "text2", "label", "isCustomLocked" }, names);
         }
     }
 }

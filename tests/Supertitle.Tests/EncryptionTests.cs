@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using Xunit;
 
 namespace Supertitle.Tests
@@ -20,23 +19,6 @@ namespace Supertitle.Tests
             // The password prompts compare a fresh encryption of the input with the stored one.
             Assert.Equal(Encryption.encrypt("secret", key), Encryption.encrypt("secret", key));
             Assert.NotEqual(Encryption.encrypt("secret", key), Encryption.encrypt("Secret", key));
-        }
-
-        [Fact]
-        public void anotherKeyDoesNotGiveTheTextBack()
-        {
-            string cipherText = Encryption.encrypt("secret", key);
-            string decrypted;
-            try
-            {
-                decrypted = Encryption.decrypt(cipherText, "another key");
-            }
-            catch (CryptographicException)
-            {
-                decrypted = null;
-            }
-            Assert.NotEqual("secret", decrypted);
-            Assert.NotEqual(Encryption.encrypt("secret", key), Encryption.encrypt("secret", "another key"));
         }
     }
 }

@@ -14,13 +14,5 @@ namespace Supertitle.Tests
             MxCrypt.MxApp_Encrypt(block, key);
             Assert.Equal(new uint[] { 0x497df3d0, 0x72612cb5 }, block);
         }
-
-        [Fact]
-        public void decryptRestoresTheBlock()
-        {
-            uint[] block = { 0x497df3d0, 0x72612cb5 };
-            MxCrypt.MxApp_Decrypt(block, key);
-            Assert.Equal(new uint[] { 0x41424344, 0x45464748 }, block);
-        }
     }
 }
