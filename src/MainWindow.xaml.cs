@@ -475,8 +475,6 @@ namespace Supertitle
 
             System.Windows.Input.CommandManager.AddPreviewExecutedHandler(this, command_PreviewExecuted);
 
-            Dispatcher.UnhandledException += new DispatcherUnhandledExceptionEventHandler(dispatcherUnhandledException);
-
             // The list's internal ScrollViewer is needed by scrollToTop. It exists only after the
             // template is applied, so it is fetched on Loaded.
             scrollViewer = (ScrollViewer) GetScrollViewer(cueEntryListBox);
@@ -799,6 +797,7 @@ namespace Supertitle
 			searchableTexts.Clear();
 			cueEntryControls.Clear();
 			cue.Clear();
+			CommandManager.clear();
 
             instance = null;
 
@@ -891,6 +890,7 @@ namespace Supertitle
                         // fails, the list stays empty.
                         cueEntryControls.Clear();
                         cue.Clear();
+                        CommandManager.clear();
 
                         string versionMajor = "1";
                         string versionMinor = "0";
@@ -1331,7 +1331,10 @@ namespace Supertitle
                         {
                             if (matrixWindow.output != null)
                             {
-                                matrixWindow.output.changeContent(selectedCueEntry);
+                                if (selectedCueEntry != null)
+                                {
+                                    matrixWindow.output.changeContent(selectedCueEntry);
+                                }
                                 matrixWindow.output.updateSettings();
                             }
                         }
@@ -1379,6 +1382,7 @@ namespace Supertitle
                     {
                         cueEntryControls.Clear();
                         cue.Clear();
+                        CommandManager.clear();
 
                         // The first line must be this exact marker, otherwise the import is
                         // refused before any settings are touched.
@@ -3046,7 +3050,10 @@ namespace Supertitle
                 {
                     if (matrixWindow.output != null)
                     {
-                        matrixWindow.output.setContent(selectedCueEntry);
+                        if (selectedCueEntry != null)
+                        {
+                            matrixWindow.output.setContent(selectedCueEntry);
+                        }
                         matrixWindow.output.updateSettings();
                     }
                 }
@@ -3397,7 +3404,12 @@ namespace Supertitle
             cue.RemoveAt(selectionIndex);
             cueEntryControls.RemoveAt(selectionIndex);
 
+            string previousLabel = currentCueEntry.label;
             cue.Insert(newIndex, currentCueEntry);
+            if (SettingsWindow.labelLocked)
+            {
+                currentCueEntry.label = previousLabel;
+            }
             cueEntryControls.Insert(newIndex, currentCueEntryControl);
 
             cueEntryListBox.SelectedIndex = newIndex;
@@ -3413,7 +3425,12 @@ namespace Supertitle
             cue.RemoveAt(selectionIndex);
             cueEntryControls.RemoveAt(selectionIndex);
 
+            string previousLabel = currentCueEntry.label;
             cue.Insert(previousIndex, currentCueEntry);
+            if (SettingsWindow.labelLocked)
+            {
+                currentCueEntry.label = previousLabel;
+            }
             cueEntryControls.Insert(previousIndex, currentCueEntryControl);
 
             cueEntryListBox.SelectedIndex = previousIndex;
@@ -3986,6 +4003,11 @@ namespace Supertitle
                 // Add Before/After is only enabled when there is an entry to insert next to.
                 addBeforeButton.IsEnabled = addAfterButton.IsEnabled = cueEntryListBox.Items.Count > 0 ? true : false;
             }
+            else
+            {
+                // The two-way binding has already turned edit mode on; Cancel turns it off again.
+                editing = false;
+            }
 
             cueEntryListBox.ScrollIntoView(cueEntryListBox.SelectedItem);
         }
@@ -4039,6 +4061,11 @@ namespace Supertitle
             if (!restart)
             {
                 SettingsWindow.labelLocked = false;
+            }
+            else
+            {
+                // Cancel keeps the box as labelLocked still says.
+                lockCheckBox.IsChecked = SettingsWindow.labelLocked;
             }
         }
 

@@ -68,6 +68,8 @@ namespace Supertitle
         /// </summary>
         private void OutputControl_Loaded(object sender, RoutedEventArgs e)
         {
+            changeBrightnessScale();
+
             // Change Subscription
             if (cueEntry != null)
             {
@@ -79,8 +81,6 @@ namespace Supertitle
 
         private void OutputControl_Unloaded(object sender, RoutedEventArgs e)
         {
-            changeBrightnessScale();
-
             // Change Subscription
             if (cueEntry != null)
             {

@@ -67,6 +67,8 @@ namespace Supertitle
         /// </summary>
         private void OutputControl_Loaded(object sender, RoutedEventArgs e)
         {
+            changeBrightnessScale();
+
             // Change Subscription
             if (cueEntry != null)
             {
@@ -78,8 +80,6 @@ namespace Supertitle
 
         private void OutputControl_Unloaded(object sender, RoutedEventArgs e)
         {
-            changeBrightnessScale();
-
             // Change Subscription
             if (cueEntry != null)
             {
