@@ -2,12 +2,14 @@
 // The text view lies behind the editor's TextBox and draws the background renderers; its
 // visual lines are the TextBox lines on screen.
 using ICSharpCode.AvalonEdit.Document;
+using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Threading;
 
 namespace ICSharpCode.AvalonEdit.Rendering
 {
@@ -75,13 +77,20 @@ namespace ICSharpCode.AvalonEdit.Rendering
             this.margins = margins;
             IsHitTestVisible = false;
             textBox.TextChanged += (sender, e) => Redraw();
-            textBox.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((sender, e) => Redraw()));
+            // ScrollChanged comes after a layout pass, so the TextBox's lines are laid out by then.
+            textBox.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((sender, e) => invalidate()));
         }
 
         /// <summary>
-        /// Redraws the view and the margins.
+        /// Redraws the view and the margins after the pending layout pass. In that pass WPF draws
+        /// them before it lays out the TextBox's inner view, whose lines they read.
         /// </summary>
         public void Redraw()
+        {
+            Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(invalidate));
+        }
+
+        private void invalidate()
         {
             InvalidateVisual();
             foreach (UIElement margin in margins)
@@ -89,6 +98,20 @@ namespace ICSharpCode.AvalonEdit.Rendering
                 margin.InvalidateMeasure();
                 margin.InvalidateVisual();
             }
+        }
+
+        /// <summary>
+        /// 0 while the TextBox's inner view is not laid out; the view and the margins are then
+        /// drawn again after layout.
+        /// </summary>
+        private int laidOutLineCount()
+        {
+            int lineCount = textBox.LineCount;
+            if (lineCount <= 0)
+            {
+                Redraw();
+            }
+            return lineCount;
         }
 
         /// <summary>
@@ -106,7 +129,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
 
         public bool VisualLinesValid
         {
-            get { return textBox.IsArrangeValid && textBox.GetFirstVisibleLineIndex() >= 0; }
+            get { return laidOutLineCount() > 0 && textBox.GetFirstVisibleLineIndex() >= 0; }
         }
 
         public ReadOnlyCollection<VisualLine> VisualLines
@@ -115,7 +138,7 @@ namespace ICSharpCode.AvalonEdit.Rendering
             {
                 List<VisualLine> lines = new List<VisualLine>();
                 int first = textBox.GetFirstVisibleLineIndex();
-                int last = textBox.GetLastVisibleLineIndex();
+                int last = Math.Min(textBox.GetLastVisibleLineIndex(), laidOutLineCount() - 1);
                 for (int i = first; i >= 0 && i <= last; i++)
                 {
                     Rect rect = textBox.GetRectFromCharacterIndex(textBox.GetCharacterIndexFromLineIndex(i));
