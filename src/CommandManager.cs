@@ -17,10 +17,12 @@ namespace Supertitle {
         public static void execute(Command cmd)
         {
             cmd.execute();
-            // Only undoable commands are stored, so the casts in undo and redo always succeed.
+            // Only undoable commands are stored, so the casts in undo and redo always succeed. A
+            // new one drops what was undone, which no longer fits the list.
             if (cmd is UndoableCommand)
             {
                 undoStack.Push(cmd);
+                redoStack.Clear();
             }
         }
         public static void undo()

@@ -66,7 +66,7 @@ namespace Supertitle {
         private void PreviewKeyDown_Clicked(object sender, KeyEventArgs e) {
             // B is stopped from reaching controls unless a TextBoxAdv has focus. Blackout toggles
             // on KeyUp instead.
-            if (e.Key == Key.B && !Keyboard.FocusedElement.GetType().Name.Equals("TextBoxAdv")) {
+            if (e.Key == Key.B && (Keyboard.FocusedElement == null || !Keyboard.FocusedElement.GetType().Name.Equals("TextBoxAdv"))) {
                 e.Handled = true;
             }
         }

@@ -55,39 +55,61 @@ namespace Supertitle
 					ThreadPool.QueueUserWorkItem((d) =>
 					{
 						MediaPlayer mediaPlayer = new MediaPlayer();
-						mediaPlayer.Volume = 0;
-						mediaPlayer.ScrubbingEnabled = true;
-						mediaPlayer.Open(new Uri(source));
-						mediaPlayer.Pause();
-
-						mediaPlayer.Position = TimeSpan.FromSeconds(1);
-
-						int width = mediaPlayer.NaturalVideoWidth;
-						while (width == 0)
+						BitmapFrame frame = null;
+						try
 						{
-							Thread.Sleep(10);
-							width = mediaPlayer.NaturalVideoWidth;
+							mediaPlayer.Volume = 0;
+							mediaPlayer.ScrubbingEnabled = true;
+							mediaPlayer.Open(new Uri(source));
+							mediaPlayer.Pause();
+
+							mediaPlayer.Position = TimeSpan.FromSeconds(1);
+
+							// A file that does not open never reports a width, so the wait ends after ten
+							// seconds and the entry gets no thumbnail.
+							int width = mediaPlayer.NaturalVideoWidth;
+							for (int waited = 0; width == 0 && waited < 1000; waited++)
+							{
+								Thread.Sleep(10);
+								width = mediaPlayer.NaturalVideoWidth;
+							}
+
+							if (width > 0)
+							{
+								int height = mediaPlayer.NaturalVideoHeight;
+
+								Thread.Sleep(500);
+
+								RenderTargetBitmap rtb = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
+								DrawingVisual dv = new DrawingVisual();
+
+								using (DrawingContext ctx = dv.RenderOpen())
+								{
+									ctx.DrawVideo(mediaPlayer, new Rect(0, 0, width, height));
+								}
+
+								rtb.Render(dv);
+
+								frame = BitmapFrame.Create(rtb).GetCurrentValueAsFrozen() as BitmapFrame;
+							}
+						}
+						catch (Exception)
+						{
+							// A video that cannot be rendered gets no thumbnail either.
+						}
+						finally
+						{
+							mediaPlayer.Close();
 						}
 
-						int height = mediaPlayer.NaturalVideoHeight;
-
-						Thread.Sleep(500);
-
-						RenderTargetBitmap rtb = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
-						DrawingVisual dv = new DrawingVisual();
-
-						using (DrawingContext ctx = dv.RenderOpen())
+						// A thumbnail that arrives after the source has changed again is dropped.
+						this.Dispatcher.Invoke(() =>
 						{
-							ctx.DrawVideo(mediaPlayer, new Rect(0, 0, width, height));
-						}
-
-						rtb.Render(dv);
-
-						BitmapFrame frame = BitmapFrame.Create(rtb).GetCurrentValueAsFrozen() as BitmapFrame;
-
-						mediaPlayer.Close();
-
-						this.Dispatcher.Invoke(() => { videoImage.Source = frame; });
+							if (((CueEntryVideo)cueEntry).source == source)
+							{
+								videoImage.Source = frame;
+							}
+						});
 					});
 				}
 			}

@@ -228,9 +228,7 @@ namespace Supertitle
 
             Dispatcher.UnhandledException += new DispatcherUnhandledExceptionEventHandler(dispatcherUnhandledException);
 
-            SettingsWindow.titleUpdate += delegate () {
-                updateTitle();
-            };
+            SettingsWindow.titleUpdate += updateTitle;
 		}
 
         private void handleAuthentication()
@@ -641,7 +639,7 @@ namespace Supertitle
         {
             // B is swallowed on key-down outside the rich-text editor, so it reaches key-up only
             // as the blackout shortcut.
-            if ( e.Key == Key.B && ( string ) Keyboard.FocusedElement.GetType().Name != "TextBoxAdv" )
+            if ( e.Key == Key.B && ( Keyboard.FocusedElement == null || ( string ) Keyboard.FocusedElement.GetType().Name != "TextBoxAdv" ) )
             {
                 e.Handled = true;
             }
@@ -755,6 +753,7 @@ namespace Supertitle
             }
 
             ((App)Application.Current).authenticationChanged -= handleAuthentication;
+            SettingsWindow.titleUpdate -= updateTitle;
             // Unsubscribes before closing the socket and stopping the timers, so no late packet or
             // tick reaches a closing window.
             if ( artnetSocket != null )
@@ -927,14 +926,16 @@ namespace Supertitle
                         }
 
                         // Each flag gates fields that only newer files contain, so the reads below
-                        // must stay in the same order as the writes in save(Stream). The
-                        // components are compared as strings, ordinally and without case, not as
-                        // numbers.
-                        bool isPost_1_0_b = String.Compare( versionMajor, "1", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 && String.Compare( versionMinor, "2", System.StringComparison.InvariantCultureIgnoreCase ) >= 0;
-                        bool isPost_1_0_c = String.Compare( versionMajor, "1", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 && String.Compare( versionMinor, "2", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 && String.Compare( versionRevision, "1", System.StringComparison.InvariantCultureIgnoreCase ) >= 0;
+                        // must stay in the same order as the writes in save(Stream). The major and
+                        // minor components are compared as numbers, the revision, which may end in
+                        // a letter as in "1G", as a string without case.
+                        int.TryParse( versionMajor, out int major );
+                        int.TryParse( versionMinor, out int minor );
+                        bool isPost_1_0_b = major > 1 || major == 1 && minor >= 2;
+                        bool isPost_1_0_c = major > 1 || major == 1 && ( minor > 2 || minor == 2 && String.Compare( versionRevision, "1", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 );
                         // The DMX start channel was written by a "1.1.1G"-or-later build, and by
                         // every file that isBost_1_0_b accepts.
-                        bool hasStartChannel = isPost_1_0_b || ( String.Compare( versionMajor, "1", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 && String.Compare( versionMinor, "1", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 && String.Compare( versionRevision, "1G", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 );
+                        bool hasStartChannel = isPost_1_0_b || ( major >= 1 && minor >= 1 && String.Compare( versionRevision, "1G", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 );
 
 						// The DMX and other settings values are always read so the stream moves
 						// on, even when the user declines to apply them below.
@@ -1342,6 +1343,7 @@ namespace Supertitle
                 }
                 catch (Exception)
                 {
+                    busyIndicator.IsBusy = false;
                     System.Windows.MessageBox.Show(FindResource("MessageBox_ErrorMsg1") as string, FindResource("MessageBox_Error") as string, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
 
@@ -1471,7 +1473,7 @@ namespace Supertitle
 
                             StringBuilder stringBuilder = new StringBuilder();
                             int lineCount = 0;
-                            while ((line = reader.ReadLine()) != endOfTrackString)
+                            while ((line = reader.ReadLine()) != endOfTrackString && line != null)
                             {
                                 stringBuilder.AppendLine(line);
                                 ++lineCount;
@@ -1595,6 +1597,7 @@ namespace Supertitle
                 }
                 catch (Exception)
                 {
+                    busyIndicator.IsBusy = false;
                     System.Windows.MessageBox.Show(FindResource("MessageBox_ErrorMsg1") as string, FindResource("MessageBox_Error") as string, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
@@ -2819,8 +2822,10 @@ namespace Supertitle
 
                 int fontSize = reader.ReadInt32();
 
-                bool isPost_1_0_b = String.Compare( versionMajor, "1", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 && String.Compare( versionMinor, "2", System.StringComparison.InvariantCultureIgnoreCase ) >= 0;
-                bool hasStartChannel = isPost_1_0_b || ( String.Compare( versionMajor, "1", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 && String.Compare( versionMinor, "1", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 && String.Compare( versionRevision, "1G", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 );
+                int.TryParse( versionMajor, out int major );
+                int.TryParse( versionMinor, out int minor );
+                bool isPost_1_0_b = major > 1 || major == 1 && minor >= 2;
+                bool hasStartChannel = isPost_1_0_b || ( major >= 1 && minor >= 1 && String.Compare( versionRevision, "1G", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 );
 
                 double pageSpacingTop;
                 double lineSpacing;

@@ -25,8 +25,8 @@ namespace Supertitle
         }
 
         /// <summary>
-        /// Moves the brightness handler from the previous cue to the new one. A null cue leaves
-        /// DataContext empty and nothing subscribed.
+        /// Moves the brightness handler from the previous cue to the new one; before the control is
+        /// loaded, Loaded subscribes it. A null cue leaves DataContext empty and nothing subscribed.
         /// </summary>
         public void changeDataBinding(CueEntryImage cueEntry)
         {
@@ -38,10 +38,12 @@ namespace Supertitle
             this.cueEntry = cueEntry;
             DataContext = cueEntry;
 
-            if (cueEntry != null)
+            if (cueEntry != null && IsLoaded)
             {
                 cueEntry.PropertyChanged += brightnessChanged;
             }
+
+            changeBrightnessScale();
         }
 
         public void changeBrightnessScale()

@@ -69,8 +69,8 @@ namespace Supertitle
 
         /// <summary>
         /// Moves the PropertyChanged handler from the previous cue to the new one, so an old cue no
-        /// longer changes this control. A null cue detaches the handler and leaves both bindings
-        /// without a source.
+        /// longer changes this control; before the control is loaded, Loaded subscribes it. A null
+        /// cue detaches the handler and leaves both bindings without a source.
         /// </summary>
         public void changeDataBinding(CueEntryText cueEntry)
         {
@@ -80,7 +80,7 @@ namespace Supertitle
 
             this.cueEntry = cueEntry;
 
-            if(cueEntry != null){
+            if(cueEntry != null && IsLoaded){
                 cueEntry.PropertyChanged += cueEntryChanged;
             }
 
@@ -90,6 +90,8 @@ namespace Supertitle
             language1RichTextBox.Padding = new Thickness(0, SettingsWindow.pageSpacingTop * 10, 0, 0);
             language2RichTextBox.SetBinding(SfRichTextBoxAdvExtension.XAMLTextProperty, new Binding("text2") { Source = cueEntry, Mode = BindingMode.OneWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
             language2RichTextBox.Padding = new Thickness(0, SettingsWindow.pageSpacingTop * 10, 0, 0);
+
+            changeBrightnessScale();
         }
 
         public void changeBrightnessScale()

@@ -22,12 +22,12 @@ namespace Supertitle
             updateSettings();
 
             // Brightness
-            videoMediaElement.Opacity = cueEntry.brightness / 100f;
+            videoMediaElement.Opacity = cueEntry.brightness * brightnessScale / 100f;
         }
 
         /// <summary>
-        /// Moves the brightness handler from the previous cue to the new one. A null cue leaves
-        /// DataContext empty and nothing subscribed.
+        /// Moves the brightness handler from the previous cue to the new one; before the control is
+        /// loaded, Loaded subscribes it. A null cue leaves DataContext empty and nothing subscribed.
         /// </summary>
         public void changeDataBinding(CueEntryVideo cueEntry)
         {
@@ -38,9 +38,11 @@ namespace Supertitle
             this.cueEntry = cueEntry;
             DataContext = cueEntry;
 
-            if(cueEntry != null){
+            if(cueEntry != null && IsLoaded){
                 cueEntry.PropertyChanged += brightnessChanged;
             }
+
+            changeBrightnessScale();
         }
 
         public void changeBrightnessScale()

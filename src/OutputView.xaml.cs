@@ -82,9 +82,11 @@ namespace Supertitle
                 e.Cancel = true;
                 WindowState = WindowState.Minimized;
             }
-
-            App ownApp = (App)Application.Current;
-            ownApp.authenticationChanged -= handleAuthentication;
+            else
+            {
+                App ownApp = (App)Application.Current;
+                ownApp.authenticationChanged -= handleAuthentication;
+            }
         }
     }
 }

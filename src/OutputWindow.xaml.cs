@@ -81,8 +81,7 @@ namespace Supertitle
 
         public void toggleContentVisibility()
         {
-            // Reads contentB's visibility but only writes contentA.
-            contentA.Visibility = contentB.Visibility == Visibility.Visible ? Visibility.Hidden : Visibility.Visible;
+            contentA.Visibility = contentB.Visibility = contentA.Visibility == Visibility.Visible ? Visibility.Hidden : Visibility.Visible;
         }
 
         /// <summary>

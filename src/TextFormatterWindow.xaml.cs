@@ -44,7 +44,7 @@ namespace Supertitle
             Title = "Supertitle " + App.versionMajor + "." + App.versionMinor + "." + App.versionRevision + " " + (string)FindResource("MainWindow_NotAuthenticated") + " | " + (string)FindResource("TextFormatterWindow_TextPreperation");
             cueEntryText = new CueEntryText();
             Dispatcher.UnhandledException += dispatcherUnhandledException;
-            SettingsWindow.titleUpdate += () => { updateTitle(); };
+            SettingsWindow.titleUpdate += updateTitle;
         }
 
         private void handleAuthentication()
@@ -924,11 +924,11 @@ namespace Supertitle
                 SettingsWindow.font = font;
                 SettingsWindow.fontSize = reader.ReadInt32();
 
-                // Version parts are compared as strings with a culture-aware ordinal test, not as
-                // numbers, so a minor of "10" sorts before "2". Files with a major or minor below
-                // "1" and "2" fall back to the defaults below and read no spacing or language
-                // fields.
-                bool final = string.Compare(versionMajor, "1", StringComparison.InvariantCultureIgnoreCase) >= 0 && string.Compare(versionMinor, "2", StringComparison.InvariantCultureIgnoreCase) >= 0;
+                // The major and minor parts are compared as numbers. Files older than 1.2 fall back
+                // to the defaults below and read no spacing or language fields.
+                int.TryParse(versionMajor, out int major);
+                int.TryParse(versionMinor, out int minor);
+                bool final = major > 1 || major == 1 && minor >= 2;
                  
                 if (final)
                 {
@@ -940,7 +940,7 @@ namespace Supertitle
                 {
                     SettingsWindow.pageSpacingTop = 0;
                     SettingsWindow.lineSpacing = 1;
-                    if (System.Windows.Forms.InputLanguage.CurrentInputLanguage.LayoutName.ToLower().Equals("de"))
+                    if (System.Windows.Forms.InputLanguage.CurrentInputLanguage.Culture.TwoLetterISOLanguageName.Equals("de"))
                         SettingsWindow.defaultLanguageIndex = 1;
                     else
                         SettingsWindow.defaultLanguageIndex = 0;
@@ -971,7 +971,7 @@ namespace Supertitle
                 // A start channel is read for "final" files, and for 1.1 files whose revision
                 // string sorts at or after "1G". Every other file gets channel 0, which keeps the
                 // field count aligned with what those files hold.
-                if (final || string.Compare(versionMajor, "1", StringComparison.InvariantCultureIgnoreCase) >= 0 && string.Compare(versionMinor, "1", StringComparison.InvariantCultureIgnoreCase) >= 0 && string.Compare(versionRevision, "1G", StringComparison.InvariantCultureIgnoreCase) >= 0)
+                if (final || major >= 1 && minor >= 1 && string.Compare(versionRevision, "1G", StringComparison.InvariantCultureIgnoreCase) >= 0)
                 {
                     SettingsWindow.dmxStartChannel = reader.ReadInt32();
                 }
@@ -1143,8 +1143,8 @@ namespace Supertitle
             StringBuilder builder = new StringBuilder();
 
             // Slides close either on a separator line or once maxLines lines are gathered. Lines
-            // past the fifth on one slide are skipped, so a lines setting above 5 still yields at
-            // most five lines per slide.
+            // past the fifth on one slide are counted but skipped, so a lines setting above 5
+            // still yields at most five lines per slide.
             foreach(string line in lines)
             {
                 if (line == slideSeparator)
@@ -1174,7 +1174,7 @@ namespace Supertitle
                         builder.Append(Environment.NewLine + line);
                         break;
                     default:
-                        continue;
+                        break;
                 }
                 currentLineCount++;
                 if (currentLineCount >= maxLines)
@@ -1470,6 +1470,7 @@ namespace Supertitle
                 // not kept alive or called again.
                 Dispatcher.UnhandledException -= dispatcherUnhandledException;
                 ((App)System.Windows.Application.Current).authenticationChanged -= handleAuthentication;
+                SettingsWindow.titleUpdate -= updateTitle;
                 foreach (OutputWindow output in outputs)
                 {
                     if (output != null)

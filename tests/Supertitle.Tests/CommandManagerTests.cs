@@ -52,5 +52,19 @@ namespace Supertitle.Tests
             CommandManager.redo();
             Assert.Equal(new CueEntry[] { first }, cue);
         }
+
+        [Fact]
+        public void aNewCommandAfterAnUndoLeavesNothingToRedo()
+        {
+            CommandManager.clear();
+            Cue cue = new Cue();
+            CueEntryText first = new CueEntryText(), second = new CueEntryText();
+
+            CommandManager.execute(new AddEntryCommand(cue, first));
+            CommandManager.undo();
+            CommandManager.execute(new AddEntryCommand(cue, second));
+            CommandManager.redo();
+            Assert.Equal(new CueEntry[] { second }, cue);
+        }
     }
 }
