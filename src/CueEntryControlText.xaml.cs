@@ -45,10 +45,10 @@ namespace Supertitle
             lastPageSpacingTop = SettingsWindow.pageSpacingTop;
             lastLineSpacing = SettingsWindow.lineSpacing;
             // Only FontStyles.Italic counts as italic, so Oblique is recorded as false.
-            lastItalic = (SettingsWindow.fontStyle == FontStyles.Italic ? true : false);
+            lastItalic = SettingsWindow.fontStyle == FontStyles.Italic;
             // Only FontWeights.Bold counts as bold. Other heavy weights such as SemiBold or Black
             // are recorded as false.
-            lastBold = (SettingsWindow.fontWeight == FontWeights.Bold ? true : false);
+            lastBold = SettingsWindow.fontWeight == FontWeights.Bold;
             lastTextColor = SettingsWindow.textColor;
 
 
@@ -166,15 +166,14 @@ namespace Supertitle
             lastTextAlignment = SettingsWindow.textAlignment;
             lastFontFamily = selectedFontFamily;
             lastFontSize = SettingsWindow.fontSize;
-            lastItalic = (SettingsWindow.fontStyle == FontStyles.Italic ? true : false);
-            lastBold = (SettingsWindow.fontWeight == FontWeights.Bold ? true : false);
+            lastItalic = SettingsWindow.fontStyle == FontStyles.Italic;
+            lastBold = SettingsWindow.fontWeight == FontWeights.Bold;
             lastTextColor = SettingsWindow.textColor;
             // The box size is elementDimension times the display dimensions. For example, 100 with
             // dimensionX 16 and dimensionY 9 gives 1600 by 900.
             int elementDimension = DisplayWindow.elementDimension;
-            int eldim1 = DisplayWindow.elementDimension; ;
             double scaleX = elementDimension * displayProperties.dimensionX;
-            double scaleY = eldim1 * displayProperties.dimensionY;
+            double scaleY = elementDimension * displayProperties.dimensionY;
             // When both languages share one display, each box gets half the axis they are split
             // along. Horizontal alignment halves the width (800 by 900 above), and any other
             // alignment halves the height.
@@ -236,9 +235,9 @@ namespace Supertitle
             {
                 // This sizing must stay identical to the copies in updateSettings and Loaded.
                 // Otherwise the box size would depend on which path ran last.
-                int eldim = DisplayWindow.elementDimension; int eldim1 = DisplayWindow.elementDimension;
-                double scaleX = eldim * (double)displayProperties.dimensionX;
-                double scaleY = eldim1 * (double)displayProperties.dimensionY;
+                int elementDimension = DisplayWindow.elementDimension;
+                double scaleX = elementDimension * displayProperties.dimensionX;
+                double scaleY = elementDimension * displayProperties.dimensionY;
                 if (displayProperties.languagesCombined)
                 {
                     if (displayProperties.languageAlignment == Orientation.Horizontal)
@@ -341,9 +340,9 @@ namespace Supertitle
                     language2ColumnDefinition.Width = new GridLength(0);
                 }
 
-                int eldim = DisplayWindow.elementDimension; int eldim1 = DisplayWindow.elementDimension; ;
-                double scaleX = eldim * displayProperties.dimensionX;
-                double scaleY = eldim1 * displayProperties.dimensionY;
+                int elementDimension = DisplayWindow.elementDimension;
+                double scaleX = elementDimension * displayProperties.dimensionX;
+                double scaleY = elementDimension * displayProperties.dimensionY;
                 if (displayProperties.languagesCombined)
                 {
                     if (displayProperties.languageAlignment == Orientation.Horizontal)

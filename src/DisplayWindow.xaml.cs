@@ -203,7 +203,7 @@ namespace Supertitle
         private void element_MouseLeftButtonDown (object sender, MouseButtonEventArgs e) {
             // A placed tile has an empty Text and its handler removed, so only unplaced tiles
             // reach this parse.
-            System.Windows.DataObject drag = new System.Windows.DataObject (DisplayElement.fromString ((string)((TextBlock)sender).Text));
+            System.Windows.DataObject drag = new System.Windows.DataObject (DisplayElement.fromString (((TextBlock)sender).Text));
             drag.SetData ("DragSource", this);
             System.Windows.DragDrop.DoDragDrop (elementsGrid, drag, System.Windows.DragDropEffects.Move);
         }

@@ -221,8 +221,6 @@ namespace Supertitle
 
 			InitializeComponent();
 
-            FindName("FONT_ResetButton");
-
             Title = "Supertitle " + App.versionMajor + "." + App.versionMinor + "." + App.versionRevision + " " + FindResource("MainWindow_NotAuthenticated") + " | " + FindResource("MainWindow_NewTrack") + "*";
             instance = this;
 
@@ -575,11 +573,11 @@ namespace Supertitle
                 }
 
                 previousButton.IsEnabled =  cueEntryListBox.SelectedIndex > 0;
-                moveUpButton.IsEnabled = previousButton.IsEnabled && editing ? true : false;
+                moveUpButton.IsEnabled = previousButton.IsEnabled && editing;
                 nextButton.IsEnabled = cueEntryListBox.SelectedIndex < (cueEntryListBox.Items.Count - 1);
-                moveDownButton.IsEnabled = nextButton.IsEnabled && editing ? true : false;
+                moveDownButton.IsEnabled = nextButton.IsEnabled && editing;
                 removeButton.IsEnabled = editing && cueEntryListBox.Items.Count > 1;
-                addBeforeButton.IsEnabled = addAfterButton.IsEnabled = editing ? true : false;
+                addBeforeButton.IsEnabled = addAfterButton.IsEnabled = editing;
 
                 transitionVRadioButton.IsChecked = selectedCueEntry.transition == Transition.V;
                 transitionXRadioButton.IsChecked = !transitionVRadioButton.IsChecked;
@@ -639,7 +637,7 @@ namespace Supertitle
         {
             // B is swallowed on key-down outside the rich-text editor, so it reaches key-up only
             // as the blackout shortcut.
-            if ( e.Key == Key.B && ( Keyboard.FocusedElement == null || ( string ) Keyboard.FocusedElement.GetType().Name != "TextBoxAdv" ) )
+            if ( e.Key == Key.B && ( Keyboard.FocusedElement == null || Keyboard.FocusedElement.GetType().Name != "TextBoxAdv" ) )
             {
                 e.Handled = true;
             }
@@ -1731,12 +1729,10 @@ namespace Supertitle
                     writer.Write(displayMatrix.placements.Count);
                     foreach (DisplayWindow.ElementPlacement placement in displayMatrix.placements)
                     {
-                        DisplayWindow.ElementPlacement placement1 = placement;
-
-                        writer.Write(placement1.x);
-                        writer.Write(placement1.y);
-                        writer.Write(placement1.element.x);
-                        writer.Write(placement1.element.y);
+                        writer.Write(placement.x);
+                        writer.Write(placement.y);
+                        writer.Write(placement.element.x);
+                        writer.Write(placement.element.y);
                     }
                 }
                 writer.Write(SettingsWindow.labelLocked);
@@ -1771,7 +1767,7 @@ namespace Supertitle
                             CueEntryImage cueEntryImage = (CueEntryImage)cueEntry;
                             // Image and video entries share the layout: source string, then
                             // stretch as one byte.
-                            writer.Write(cueEntryImage.source.ToString());
+                            writer.Write(cueEntryImage.source);
                             writer.Write((byte)cueEntryImage.stretch);
                             break;
                     }
@@ -2640,16 +2636,14 @@ namespace Supertitle
                     {
                         foreach (DisplayWindow.ElementPlacement placement in displayMatrix.placements)
                         {
-                            DisplayWindow.ElementPlacement placement1 = placement;
-
-                            OutputView outputView = new OutputView(displayMatrix, placement1, outputWindow);
+                            OutputView outputView = new OutputView(displayMatrix, placement, outputWindow);
                             screenSize = System.Windows.Forms.Screen.AllScreens[display].WorkingArea;
-                            outputView.Title = "Output View " + placement1.ToString();
+                            outputView.Title = "Output View " + placement.ToString();
                             // Each view is one element-sized borderless window, placed by its
                             // element coordinates on the chosen screen. For example, element (2,1)
                             // with dimension 256 sits at +512,+256.
-                            outputView.Left = screenSize.Left + placement1.element.x * elementDimX;
-                            outputView.Top = screenSize.Top + placement1.element.y * elementDimY;
+                            outputView.Left = screenSize.Left + placement.element.x * elementDimX;
+                            outputView.Top = screenSize.Top + placement.element.y * elementDimY;
                             outputView.Width = elementDimX;
                             outputView.Height = elementDimY;
                             outputView.WindowStyle = System.Windows.WindowStyle.None;
@@ -2946,12 +2940,10 @@ namespace Supertitle
 
                     foreach (DisplayWindow.ElementPlacement placement in displayMatrix.placements)
                     {
-                        DisplayWindow.ElementPlacement placement1 = placement;
-
-                        writer.Write(placement1.x);
-                        writer.Write(placement1.y);
-                        writer.Write(placement1.element.x);
-                        writer.Write(placement1.element.y);
+                        writer.Write(placement.x);
+                        writer.Write(placement.y);
+                        writer.Write(placement.element.x);
+                        writer.Write(placement.element.y);
                     }
                 }
             }
@@ -4006,7 +3998,7 @@ namespace Supertitle
             if (!restart)
             {
                 // Add Before/After is only enabled when there is an entry to insert next to.
-                addBeforeButton.IsEnabled = addAfterButton.IsEnabled = cueEntryListBox.Items.Count > 0 ? true : false;
+                addBeforeButton.IsEnabled = addAfterButton.IsEnabled = cueEntryListBox.Items.Count > 0;
             }
             else
             {

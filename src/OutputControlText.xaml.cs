@@ -113,7 +113,7 @@ namespace Supertitle
 
             Color newColor = color != null ? (Color)color : SettingsWindow.textColor;
 
-            SolidColorBrush brush = new SolidColorBrush(color != null ? (Color)color : SettingsWindow.textColor);
+            SolidColorBrush brush = new SolidColorBrush(newColor);
 
             language1RichTextBox.Foreground = brush;
             language2RichTextBox.Foreground = brush;
@@ -220,7 +220,7 @@ namespace Supertitle
             }
 
             // Rows
-            for (int i = 1; i < 5; i++)
+            for (int i = 1; i < lineRowDefinitions1.Length; i++)
             {
                 bool visible = i < SettingsWindow.lines;
                 lineRowDefinitions1[i].Height = new GridLength(visible ? 1 : 0, GridUnitType.Star);
@@ -234,7 +234,7 @@ namespace Supertitle
             // after both walks.
             Color newColor = color != null ? (Color)color : SettingsWindow.textColor;
 
-            SolidColorBrush brush = new SolidColorBrush(color != null ? (Color)color : SettingsWindow.textColor);
+            SolidColorBrush brush = new SolidColorBrush(newColor);
 
             language1RichTextBox.Foreground = brush;
             language2RichTextBox.Foreground = brush;

@@ -22,10 +22,8 @@ namespace Supertitle
 
             var elementDim = DisplayWindow.elementDimension;
 
-            int l = elementDim, b = elementDim;
-
-            double width = l * displayMatrix.dimensionX;
-            double height = b * displayMatrix.dimensionY;
+            double width = elementDim * displayMatrix.dimensionX;
+            double height = elementDim * displayMatrix.dimensionY;
 
             content.Width = width;
             content.Height = height;

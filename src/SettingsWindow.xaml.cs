@@ -110,7 +110,7 @@ namespace Supertitle
         /// </summary>
         public void hideLineOption()
         {
-            (this.FindName("linePanel") as StackPanel).Visibility = Visibility.Collapsed;
+            linePanel.Visibility = Visibility.Collapsed;
         }
 
         private void applyButton_Click(object sender, RoutedEventArgs e)
