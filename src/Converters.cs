@@ -3,8 +3,8 @@ using System.Windows.Controls;
 
 namespace Supertitle {
     /// <summary>
-    /// Both GetLanguageCulture overloads chain: index → name → culture tag, e.g. 1 → "german" →
-    /// "de-DE".
+    /// getLanguageName and getLanguageCulture chain: index → name → culture tag, e.g. 1 →
+    /// "german" → "de-DE".
     /// </summary>
     public static class Converters {
         public static string getLanguageString(object item) {
@@ -15,7 +15,7 @@ namespace Supertitle {
         /// <summary>
         /// Unknown indexes fall back to "english".
         /// </summary>
-        public static string getLanguageCulture(int language) {
+        public static string getLanguageName(int language) {
             switch (language) {
                 case 0:
                     return "english";

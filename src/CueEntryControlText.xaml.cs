@@ -360,20 +360,20 @@ namespace Supertitle
                 language2RichTextBox.Height = scaleY;
 
                 // load text
-                CueEntryText cue = (CueEntryText)cueEntry;
+                CueEntryText cueEntryText = (CueEntryText)cueEntry;
                 // The stored text is parsed as RTF from its UTF-8 bytes. GetBytes throws on a null
                 // string, so text1 and text2 must be non-null before the control loads.
-                language1RichTextBox.Load(new MemoryStream(UTF8Encoding.UTF8.GetBytes(cue.text1)), FormatType.Rtf);
-                language2RichTextBox.Load(new MemoryStream(UTF8Encoding.UTF8.GetBytes(cue.text2)), FormatType.Rtf);
+                language1RichTextBox.Load(new MemoryStream(UTF8Encoding.UTF8.GetBytes(cueEntryText.text1)), FormatType.Rtf);
+                language2RichTextBox.Load(new MemoryStream(UTF8Encoding.UTF8.GetBytes(cueEntryText.text2)), FormatType.Rtf);
 
                 // create 2-way binding so any changes from thr RichText Boxes will update underlying cueEntry
                 Binding language1TextBinding = new Binding("text1");
-                language1TextBinding.Source = cue;
+                language1TextBinding.Source = cueEntryText;
                 language1TextBinding.Mode = BindingMode.TwoWay;
                 language1RichTextBox.SetBinding(SfRichTextBoxAdvExtension.XAMLTextProperty, language1TextBinding);
 
                 Binding language2TextBinding = new Binding("text2");
-                language2TextBinding.Source = cue;
+                language2TextBinding.Source = cueEntryText;
                 language2TextBinding.Mode = BindingMode.TwoWay;
                 language2RichTextBox.SetBinding(SfRichTextBoxAdvExtension.XAMLTextProperty, language2TextBinding);
 

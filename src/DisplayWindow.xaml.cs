@@ -141,8 +141,8 @@ namespace Supertitle
                 if (screen > -1) {
                     // Clamps a stale index to the last screen, e.g. a saved display of 2 with only
                     // two screens picks index 1.
-                    int r = screen < System.Windows.Forms.Screen.AllScreens.Length ? screen : System.Windows.Forms.Screen.AllScreens.Length - 1;
-                    fillElementList (System.Windows.Forms.Screen.AllScreens[r].WorkingArea);
+                    int clampedScreen = screen < System.Windows.Forms.Screen.AllScreens.Length ? screen : System.Windows.Forms.Screen.AllScreens.Length - 1;
+                    fillElementList (System.Windows.Forms.Screen.AllScreens[clampedScreen].WorkingArea);
                 }
             }
         }
@@ -194,8 +194,8 @@ namespace Supertitle
 
             int screen = displayComboBox.SelectedIndex - 1;
             if (screen > -1) {
-                int r = screen < System.Windows.Forms.Screen.AllScreens.Length ? screen : System.Windows.Forms.Screen.AllScreens.Length - 1;
-                fillElementList (System.Windows.Forms.Screen.AllScreens[r].WorkingArea);
+                int clampedScreen = screen < System.Windows.Forms.Screen.AllScreens.Length ? screen : System.Windows.Forms.Screen.AllScreens.Length - 1;
+                fillElementList (System.Windows.Forms.Screen.AllScreens[clampedScreen].WorkingArea);
                 createMatrixButton.IsEnabled = true;
             } else createMatrixButton.IsEnabled = false;
         }

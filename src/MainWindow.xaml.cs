@@ -929,11 +929,11 @@ namespace Supertitle
                         // a letter as in "1G", as a string without case.
                         int.TryParse( versionMajor, out int major );
                         int.TryParse( versionMinor, out int minor );
-                        bool isPost_1_0_b = major > 1 || major == 1 && minor >= 2;
-                        bool isPost_1_0_c = major > 1 || major == 1 && ( minor > 2 || minor == 2 && String.Compare( versionRevision, "1", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 );
+                        bool isAtLeast_1_2 = major > 1 || major == 1 && minor >= 2;
+                        bool isAtLeast_1_2_1 = major > 1 || major == 1 && ( minor > 2 || minor == 2 && String.Compare( versionRevision, "1", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 );
                         // The DMX start channel was written by a "1.1.1G"-or-later build, and by
-                        // every file that isBost_1_0_b accepts.
-                        bool hasStartChannel = isPost_1_0_b || ( major >= 1 && minor >= 1 && String.Compare( versionRevision, "1G", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 );
+                        // every file that isAtLeast_1_2 accepts.
+                        bool hasStartChannel = isAtLeast_1_2 || ( major >= 1 && minor >= 1 && String.Compare( versionRevision, "1G", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 );
 
 						// The DMX and other settings values are always read so the stream moves
 						// on, even when the user declines to apply them below.
@@ -942,7 +942,7 @@ namespace Supertitle
 						double pageSpacingTop;
 						double lineSpacing;
 						int defaultLanguageIndex;
-						if ( isPost_1_0_b )
+						if ( isAtLeast_1_2 )
                         {
 							pageSpacingTop = reader.ReadDouble();
 							lineSpacing = reader.ReadDouble();
@@ -1079,7 +1079,7 @@ namespace Supertitle
                             byte brightness = reader.ReadByte();
                             double transitionTime = reader.ReadDouble();
 							bool isCustomLocked;
-							if ( isPost_1_0_c )
+							if ( isAtLeast_1_2_1 )
                             {
 								isCustomLocked = reader.ReadBoolean();
 							}
@@ -2818,13 +2818,13 @@ namespace Supertitle
 
                 int.TryParse( versionMajor, out int major );
                 int.TryParse( versionMinor, out int minor );
-                bool isPost_1_0_b = major > 1 || major == 1 && minor >= 2;
-                bool hasStartChannel = isPost_1_0_b || ( major >= 1 && minor >= 1 && String.Compare( versionRevision, "1G", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 );
+                bool isAtLeast_1_2 = major > 1 || major == 1 && minor >= 2;
+                bool hasStartChannel = isAtLeast_1_2 || ( major >= 1 && minor >= 1 && String.Compare( versionRevision, "1G", System.StringComparison.InvariantCultureIgnoreCase ) >= 0 );
 
                 double pageSpacingTop;
                 double lineSpacing;
                 int defaultLanguageIndex;
-                if ( isPost_1_0_b )
+                if ( isAtLeast_1_2 )
                 {
                     pageSpacingTop = reader.ReadDouble();
                     lineSpacing = reader.ReadDouble();
@@ -3417,20 +3417,20 @@ namespace Supertitle
             CueEntryControl currentCueEntryControl = selectedCueEntryControl;
             CueEntry currentCueEntry = selectedCueEntry;
             int selectionIndex = cueEntryListBox.SelectedIndex;
-            int previousIndex = selectionIndex + 1;
+            int newIndex = selectionIndex + 1;
 
             cue.RemoveAt(selectionIndex);
             cueEntryControls.RemoveAt(selectionIndex);
 
             string previousLabel = currentCueEntry.label;
-            cue.Insert(previousIndex, currentCueEntry);
+            cue.Insert(newIndex, currentCueEntry);
             if (SettingsWindow.labelLocked)
             {
                 currentCueEntry.label = previousLabel;
             }
-            cueEntryControls.Insert(previousIndex, currentCueEntryControl);
+            cueEntryControls.Insert(newIndex, currentCueEntryControl);
 
-            cueEntryListBox.SelectedIndex = previousIndex;
+            cueEntryListBox.SelectedIndex = newIndex;
         }
 
         private void addButton_Click(object sender, RoutedEventArgs e)

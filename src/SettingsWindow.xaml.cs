@@ -154,16 +154,16 @@ namespace Supertitle
                 MainWindow owner = (MainWindow)Owner;
                 // Each cue list reads the static fields just assigned above, so the assignments
                 // must come first.
-                foreach( CueEntryControl cec in owner.cueEntryControls)
+                foreach( CueEntryControl cueEntryControl in owner.cueEntryControls)
                 {
-                    cec.updateSettings();
+                    cueEntryControl.updateSettings();
                 }
-                foreach (MainWindow.MatrixWindow mw in owner.outputs)
+                foreach (MainWindow.MatrixWindow matrixWindow in owner.outputs)
                 {
                     // Output slots can be empty, and an open matrix window can have no output yet.
-                    if(mw !=  null && mw.output != null)
+                    if(matrixWindow !=  null && matrixWindow.output != null)
                     {
-                        mw.output.updateSettings();
+                        matrixWindow.output.updateSettings();
                     }
                 }
                
@@ -173,11 +173,11 @@ namespace Supertitle
                 TextFormatterWindow owner = (TextFormatterWindow)Owner;
                 // The formatter refreshes itself before its output windows.
                 owner.updateSettings();
-                foreach (OutputWindow ow in owner.outputs)
+                foreach (OutputWindow outputWindow in owner.outputs)
                 {
-                    if (ow != null)
+                    if (outputWindow != null)
                     {
-                        ow.updateSettings();
+                        outputWindow.updateSettings();
                     }
                 }
 
@@ -244,8 +244,8 @@ namespace Supertitle
         /// </summary>
         public static void updateLanguage(int language)
         {
-            string translation = Converters.getLanguageCulture(language);
-            App.SelectCulture(translation);
+            string languageName = Converters.getLanguageName(language);
+            App.SelectCulture(languageName);
             
         }
 
@@ -262,9 +262,9 @@ namespace Supertitle
         /// </summary>
         private void ComboBox_Language_DropDownClosed(object sender, EventArgs e)
         {
-            string translation = Converters.getLanguageString(languageComboBox.SelectedItem);
+            string languageName = Converters.getLanguageString(languageComboBox.SelectedItem);
             defaultLanguageIndex = languageComboBox.SelectedIndex;
-            App.SelectCulture(translation);
+            App.SelectCulture(languageName);
             // Listeners relabel their titles after the culture switch. Having no subscriber is
             // allowed.
             titleUpdate?.Invoke();

@@ -928,9 +928,9 @@ namespace Supertitle
                 // to the defaults below and read no spacing or language fields.
                 int.TryParse(versionMajor, out int major);
                 int.TryParse(versionMinor, out int minor);
-                bool final = major > 1 || major == 1 && minor >= 2;
+                bool isAtLeast_1_2 = major > 1 || major == 1 && minor >= 2;
                  
-                if (final)
+                if (isAtLeast_1_2)
                 {
                     SettingsWindow.pageSpacingTop = reader.ReadDouble();
                     SettingsWindow.lineSpacing = reader.ReadDouble();
@@ -968,10 +968,10 @@ namespace Supertitle
                 SettingsWindow.dmxControlUniverse = reader.ReadInt32();
                 SettingsWindow.dmxPreviousChannel = reader.ReadInt32();
                 SettingsWindow.dmxNextChannel = reader.ReadInt32();
-                // A start channel is read for "final" files, and for 1.1 files whose revision
-                // string sorts at or after "1G". Every other file gets channel 0, which keeps the
-                // field count aligned with what those files hold.
-                if (final || major >= 1 && minor >= 1 && string.Compare(versionRevision, "1G", StringComparison.InvariantCultureIgnoreCase) >= 0)
+                // A start channel is read for files of 1.2 or later, and for 1.1 files whose
+                // revision string sorts at or after "1G". Every other file gets channel 0, which keeps
+                // the field count aligned with what those files hold.
+                if (isAtLeast_1_2 || major >= 1 && minor >= 1 && string.Compare(versionRevision, "1G", StringComparison.InvariantCultureIgnoreCase) >= 0)
                 {
                     SettingsWindow.dmxStartChannel = reader.ReadInt32();
                 }
@@ -1138,7 +1138,7 @@ namespace Supertitle
             string[] lines = languageTextEditors[language].Text.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
             int maxLines = SettingsWindow.lines;
 
-            List<string> ret = new List<string>();
+            List<string> slides = new List<string>();
             int currentLineCount = 0;
             StringBuilder builder = new StringBuilder();
 
@@ -1149,7 +1149,7 @@ namespace Supertitle
             {
                 if (line == slideSeparator)
                 {
-                    ret.Add(builder.ToString());
+                    slides.Add(builder.ToString());
                     builder.Clear();
                     currentLineCount = 0;
                     continue;
@@ -1179,7 +1179,7 @@ namespace Supertitle
                 currentLineCount++;
                 if (currentLineCount >= maxLines)
                 {
-                    ret.Add(builder.ToString());
+                    slides.Add(builder.ToString());
                     builder.Clear();
                     currentLineCount = 0;
                 }
@@ -1188,11 +1188,11 @@ namespace Supertitle
             // because Split returns one empty string.
             if (currentLineCount > 0)
             {
-                ret.Add(builder.ToString());
+                slides.Add(builder.ToString());
                 builder.Clear();
             }
 
-            return ret;
+            return slides;
         }
 
         private string getLanguageText(int language, int slide)
